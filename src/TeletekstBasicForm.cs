@@ -199,7 +199,7 @@ namespace Solvonia.Teletekst {
       this.lblpagenumber.Location = new Point(5,0); 
       this.lblpagenumber.Text = "";
       this.lblpagenumber.Width = SCREEN_WIDTH;
-      this.lblpagenumber.Height = 40;
+      this.lblpagenumber.Height = 46;
       this.Controls.Add(this.lblpagenumber);
 
       // Create Buttons:

@@ -479,7 +479,7 @@ namespace Solvonia.Teletekst
 
 				// Parse content to favmenu
 				string content;
-				while ((content=favfile.ReadLine())!=null & favmenu.MenuItems.Count<(FAV_MAX+2))
+				while ((content=favfile.ReadLine())!=null & favmenu.MenuItems.Count<(FAV_MAX+4))
 				{
 					menuitem=new MenuItem();
 					menuitem.Text=content;
