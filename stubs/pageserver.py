@@ -4,7 +4,8 @@ the teletext server (http://teletekst.nos.nl/tekst/NNN-SS.html, pages below 900)
 own page server (http://www.pages-server.example/cgi-bin/teletekst.cgi?page=NNN&subpage=SS&version=V,
 pages 900 and above). It serves the pages kept in pages/ beside it (NNN-SS.txt, one row a line,
 colour changes written as |name|) as the HTML the client parses, with navigation links to the
-pages and subpages it has, and 404 for any other page. It listens on 127.0.0.1 as an HTTP proxy.
+pages and subpages it has, and 404 for any other page. It listens on 127.0.0.1 as an HTTP proxy,
+answering the full URLs that a client sends to a proxy.
 
 Usage: pageserver.py COMMAND [ARG ...]
 runs COMMAND with http_proxy pointing at the stand-in and stops with it, giving its exit code."""
@@ -23,10 +24,10 @@ def requested(url):
     if parts.hostname == 'teletekst.nos.nl' and m and int(m[1]) < 900:
         return int(m[1]), int(m[2])
     query = parse_qs(parts.query)
+    page, subpage = query.get('page', [''])[0], query.get('subpage', [''])[0]
     if (parts.hostname == 'www.pages-server.example' and parts.path == '/cgi-bin/teletekst.cgi'
-            and re.fullmatch(r'\d{3}', query.get('page', [''])[0]) and int(query['page'][0]) > 899
-            and re.fullmatch(r'\d{2}', query.get('subpage', [''])[0])):
-        return int(query['page'][0]), int(query['subpage'][0])
+            and re.fullmatch(r'\d{3}', page) and int(page) > 899 and re.fullmatch(r'\d{2}', subpage)):
+        return int(page), int(subpage)
     return None
 
 
@@ -66,9 +67,9 @@ def navigation(page, subpage):
 
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
-        wanted = requested(self.path if '://' in self.path else 'http://%s%s' % (self.headers['Host'], self.path))
-        path = wanted and os.path.join(PAGES, '%03d-%02d.txt' % wanted)
-        if not path or not os.path.isfile(path):
+        wanted = requested(self.path)
+        path = os.path.join(PAGES, '%03d-%02d.txt' % wanted) if wanted else ''
+        if not os.path.isfile(path):
             self.send_error(404)
             return
         with open(path, encoding='utf-8') as f:
