@@ -133,6 +133,7 @@ namespace Solvonia.Teletekst
 		{
 			TeletekstViewer viewer=Viewer();
 			bool okearly=true;
+			string typed=null;
 			Bitmap shown=null;
 			WithPad(viewer,(pad,buttons) =>
 			{
@@ -148,12 +149,13 @@ namespace Solvonia.Teletekst
 				buttons[0].PerformClick();
 				buttons[1].PerformClick();
 				Label number=(Label)Get(pad,"lblpagenumber");
-				Assert.Equal("101-2",number.Text);
+				typed=number.Text;
 				shown=new Bitmap(number.Width,number.Height);
 				number.DrawToBitmap(shown,new Rectangle(Point.Empty,number.Size));
 				buttons[11].PerformClick();
 			});
 			Assert.False(okearly);
+			Assert.Equal("101-2",typed);
 			Assert.Equal("101-2",Current(viewer));
 			// The typed number is drawn, not only set.
 			Assert.Contains(Enumerable.Range(0,shown.Width).SelectMany(x => Enumerable.Range(0,shown.Height).Select(y => shown.GetPixel(x,y))),pixel => pixel.GetBrightness()<0.3);
