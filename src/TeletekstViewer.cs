@@ -198,6 +198,7 @@ namespace Solvonia.Teletekst
 					{
 						if (ctrlcode) // End // Start
 						{
+							drawBrush.Dispose();
 							drawBrush=new SolidBrush(ColorFromName(colorchars));
 							colorchars="";
 							ctrlcode=false;
@@ -216,6 +217,9 @@ namespace Solvonia.Teletekst
 					}
 				}
 				e.Graphics.DrawImage(cachedbmp,0,0);
+				drawBrush.Dispose();
+				drawFont.Dispose();
+				newGraph.Dispose();
 
 			}
 		}
@@ -392,6 +396,7 @@ namespace Solvonia.Teletekst
 			if (Environment.OSVersion.Platform==PlatformID.WinCE) favmenu_Popup(null,null);
 
 			// Invalidate
+			if (cachedbmp!=null) cachedbmp.Dispose();
 			cachedbmp=null;
 			this.toolbar.Invalidate();
 			this.telebox.Invalidate();
