@@ -209,7 +209,7 @@ namespace Solvonia.Teletekst {
         this.btns[i].Font = new Font("Tahoma",28,FontStyle.Bold);
         // Buttons are laid out three per row, 75 px apart across and 60 px apart down. Index 10,
         // for example, sits at (85, 240).
-        this.btns[i].Location = new Point(10 + i % 3 * 75, 60 + Convert.ToInt32(Decimal.Floor(i/3)) * 60);
+        this.btns[i].Location = new Point(10 + i % 3 * 75, 60 + i / 3 * 60);
         this.btns[i].Size = new System.Drawing.Size(65, 50);
         this.btns[i].Text = "&" + Convert.ToString(i+1);
         this.btns[i].Click += new System.EventHandler(btns_Click);

@@ -211,8 +211,8 @@ namespace Solvonia.Teletekst
 						// "*" fills a whole cell instead of drawing a glyph. Cells run in rows of
 						// PAGE_COLS = 39. For example, charcounter 80 gives column 2 and row 2, so
 						// x = 2*6+3 = 15 and y = 2*11 = 22, plus 3 for filled cells.
-						if (curchar.Equals("*")) newGraph.FillRectangle(drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,Convert.ToInt32(Decimal.Floor(charcounter/PAGE_COLS)*Decimal.Parse(System.Convert.ToString(CHAR_HEIGHT))+3),CHAR_WIDTH,CHAR_HEIGHT));
-						else newGraph.DrawString(curchar,drawFont,drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,Convert.ToInt32(Decimal.Floor(charcounter/PAGE_COLS)*Decimal.Parse(System.Convert.ToString(CHAR_HEIGHT))),9,14));
+						if (curchar.Equals("*")) newGraph.FillRectangle(drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,charcounter/PAGE_COLS*CHAR_HEIGHT+3,CHAR_WIDTH,CHAR_HEIGHT));
+						else newGraph.DrawString(curchar,drawFont,drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,charcounter/PAGE_COLS*CHAR_HEIGHT,9,14));
 						charcounter++;
 					}
 				}
@@ -230,7 +230,7 @@ namespace Solvonia.Teletekst
 			Point mspot=telebox.PointToClient(Control.MousePosition);
 			// Converts the pointer position to a cell index. For example, (40,25) gives 40/6 = 6
 			// and 25/11 = 2, so 6 + 2*39 = 84.
-			int charpos=Convert.ToInt32(Decimal.Floor((decimal)(mspot.X/CHAR_WIDTH))+Decimal.Floor((decimal)(mspot.Y/CHAR_HEIGHT))*PAGE_COLS);
+			int charpos=mspot.X/CHAR_WIDTH+mspot.Y/CHAR_HEIGHT*PAGE_COLS;
 
 			// Decode context (4 characters in each direction)
 			string contents=curpage.Contents;
@@ -422,7 +422,7 @@ namespace Solvonia.Teletekst
 			// Iterate other elements (and subs)
 			for (;i<menudesc.Length;i++)
 			{
-				curchar=System.Convert.ToChar(menudesc[i].ToString());
+				curchar=menudesc[i];
 				// In the menu text, "|" ends an item and ">" starts a submenu that runs to the
 				// next "<". The text before ">" becomes the submenu title. Text after the last
 				// separator is never added.
