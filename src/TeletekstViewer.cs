@@ -211,8 +211,8 @@ namespace Solvonia.Teletekst
 						// "*" fills a whole cell instead of drawing a glyph. Cells run in rows of
 						// PAGE_COLS = 39. For example, charcounter 80 gives column 2 and row 2, so
 						// x = 2*6+3 = 15 and y = 2*11 = 22, plus 3 for filled cells.
-						if (curchar.Equals("*")) newGraph.FillRectangle(drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,charcounter/PAGE_COLS*CHAR_HEIGHT+3,CHAR_WIDTH,CHAR_HEIGHT));
-						else newGraph.DrawString(curchar,drawFont,drawBrush,new Rectangle((charcounter%PAGE_COLS)*6+3,charcounter/PAGE_COLS*CHAR_HEIGHT,9,14));
+						if (curchar.Equals("*")) newGraph.FillRectangle(drawBrush,new Rectangle((charcounter%PAGE_COLS)*CHAR_WIDTH+3,charcounter/PAGE_COLS*CHAR_HEIGHT+3,CHAR_WIDTH,CHAR_HEIGHT));
+						else newGraph.DrawString(curchar,drawFont,drawBrush,new Rectangle((charcounter%PAGE_COLS)*CHAR_WIDTH+3,charcounter/PAGE_COLS*CHAR_HEIGHT,9,14));
 						charcounter++;
 					}
 				}
