@@ -135,17 +135,17 @@ namespace Solvonia.Teletekst {
 
         // Format the contents:
         response = Regex.Replace(response, @"(.+)[\n\r]+[^\n\r]+[\n\r]+$", @"$1", RegexOptions.Singleline);
-        // Every HTML entity, named or numeric, becomes a single apostrophe, so "&gt;" in the page
-        // text shows as "'" too.
+        // Every named HTML entity becomes a single apostrophe, so "&gt;" in the page text shows as
+        // "'" too. Numeric ones such as "&#39;" are left as they are.
         response = Regex.Replace(response, @"&\w*;", @"'",RegexOptions.IgnoreCase);
         response = Regex.Replace(response, @"</?A[^>]*?>", "", RegexOptions.IgnoreCase);
         // Colour markup becomes the "|colour|" form the built-in pages also use, for example
         // "<FONT color=red>" becomes "|red|".
         response = Regex.Replace(response, @"<FONT color=(\w+)>", "|$1|", RegexOptions.IgnoreCase);
         response = Regex.Replace(response, @"</FONT>", "", RegexOptions.IgnoreCase);
-        // Strips the leading run of line breaks plus the first word or colour tag that follows it
-        // (the first one on a line) together with its space. At the start of the text the tag and
-        // its space are dropped too.
+        // Drops each run of line breaks and the space after the word or colour tag that follows it,
+        // keeping the tag, so "\n|white| nat" becomes "|white|nat". At the start of the text only
+        // that space is dropped.
         response = Regex.Replace(response, @"(^|[\n\r]+)([\|\w]+) ", "$2", RegexOptions.Singleline);
 
         contents = response;

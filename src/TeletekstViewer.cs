@@ -293,8 +293,8 @@ namespace Solvonia.Teletekst
 			}
 			else if (menuitem.Text.Equals("Verwijderen")) 
 				favmenu.MenuItems.RemoveAt(MenuItemCollectionGetIndexByText(favmenu.MenuItems,Convert.ToString(curpage.Page)+"-"+Convert.ToString(curpage.SubPage)));
-			// Calls the popup handler directly so item 0 shows the new label at once after an add
-			// or remove.
+			// On Windows CE, calls the popup handler directly so item 0 shows the new label at once
+			// after an add or remove.
 			if (Environment.OSVersion.Platform==PlatformID.WinCE) favmenu_Popup(null,null);
 		}
 
