@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Solvonia.Teletekst
 {
-	// The viewer's jobs, driven through its handlers, toolbar buttons and menu items against
+	// What the viewer does, driven through its handlers, toolbar buttons and menu items against
 	// stubs/pageserver.py. Each test runs in a folder of its own, where the favourites file goes.
 	public class ViewerTests: IDisposable
 	{
